@@ -316,7 +316,7 @@ public static class UndergroundPipesPatch
     }
 
     // Pipe detection: ports allow fluid products
-    private static bool IsPipeProto(TransportProto proto)
+    internal static bool IsPipeProto(TransportProto proto)
     {
         if (proto == null || proto.PortsShape == null) return false;
         var pt = proto.PortsShape.AllowedProductType;
@@ -335,6 +335,51 @@ public static class UndergroundPipesPatch
             return IsPipeProto(inner);
         }
         catch { return false; }
+    }
+
+    // ---- Patch: pickAtCursorPosition (prefix) ----
+    // For a pipe, enter the pipe context and record the cursor height; with the cursor below
+    // ground, the pick steps one tile at a time until the postfix restores ZStepLength.
+    public static void PickAtCursor_Prefix(object __instance)
+    {
+        if (!CheatPPManager.PipesUndergroundStatic || !IsCurrentTbcProtoPipe(__instance)) return;
+        s_pipeContextDepth++;
+        RecordCursorRelHeight(__instance);
+        if (s_currentPipeCursorRelHeight >= 0 || s_zStepOverrideActive) return;
+        try
+        {
+            EnsureZStepFieldInitialized();
+            var val = s_tbcCurrProtoField.GetValue(__instance);
+            var proto = val?.GetType().GetProperty("ValueOrNull")?.GetValue(val) as TransportProto;
+            if (s_zStepLengthField == null || proto == null) return;
+            s_zStepOverrideOriginal = (RelTile1i)s_zStepLengthField.GetValue(proto);
+            s_zStepOverrideProto = proto;
+            s_zStepOverrideActive = true;
+            s_zStepLengthField.SetValue(proto, new RelTile1i(1));
+        }
+        catch { }
+    }
+
+    // ---- Patch: transportDown ----
+    // Records the cursor height before the click fixes a pivot; the original always runs.
+    public static bool TransportDown_Prefix(object __instance)
+    {
+        if (CheatPPManager.PipesUndergroundStatic && IsCurrentTbcProtoPipe(__instance))
+            RecordCursorRelHeight(__instance);
+        return true;
+    }
+
+    // Reads the build tool's terrain cursor's m_relativeHeight into s_currentPipeCursorRelHeight
+    private static void RecordCursorRelHeight(object tbcInstance)
+    {
+        try
+        {
+            var cursor = AccessTools.Field(tbcInstance.GetType(), "m_terrainCursor")?.GetValue(tbcInstance);
+            var field = AccessTools.Field(typeof(Mafi.Unity.InputControl.TerrainCursor), "m_relativeHeight");
+            if (cursor == null || field == null) return;
+            s_currentPipeCursorRelHeight = ((ThicknessTilesF)field.GetValue(cursor)).Value.ToIntFloored();
+        }
+        catch { }
     }
 
     // ---- Patch: pickAtCursorPosition ----
