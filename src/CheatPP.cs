@@ -137,7 +137,7 @@ namespace CheatPP
                 }
             }
 
-            if (KeybindReader.IsComboDown("Cheat_PipeSlope", UnityEngine.KeyCode.None))
+            if (KeybindReader.IsComboDown("Cheat_PipeSlope", "LeftAlt + S"))
             {
                 // Each toggle flips the manager's current static state instead of a local flag, so
                 // the hotkey stays in step with changes made elsewhere.
@@ -146,21 +146,21 @@ namespace CheatPP
                 ShowToast(ModTranslation.Get(enable ? "Sloped pipes: ON" : "Sloped pipes: OFF"));
             }
 
-            if (KeybindReader.IsComboDown("Cheat_DeleteUndergroundPipes", UnityEngine.KeyCode.None))
+            if (KeybindReader.IsComboDown("Cheat_DeleteUndergroundPipes", "LeftAlt + B"))
             {
                 var enable = !CheatPPManager.DeleteUndergroundPipesStatic;
                 Manager.ToggleDeleteUndergroundPipes(enable);
                 ShowToast(ModTranslation.Get(enable ? "Bulldoze underground pipes: ON" : "Bulldoze underground pipes: OFF"));
             }
             
-            if (KeybindReader.IsComboDown("Cheat_PipesUnderground", UnityEngine.KeyCode.None))
+            if (KeybindReader.IsComboDown("Cheat_PipesUnderground", "LeftAlt + U"))
             {
                 var enable = !CheatPPManager.PipesUndergroundStatic;
                 Manager.TogglePipesUnderground(enable);
                 ShowToast(ModTranslation.Get(enable ? "Underground pipes: ON" : "Underground pipes: OFF"));
             }
 
-            if (KeybindReader.IsComboDown("Cheat_ShowPipeDepthLabels", UnityEngine.KeyCode.None))
+            if (KeybindReader.IsComboDown("Cheat_ShowPipeDepthLabels", "LeftAlt + L"))
             {
                 var enable = !CheatPPManager.ShowPipeDepthLabelsStatic;
                 Manager.ToggleShowPipeDepthLabels(enable);

@@ -50,6 +50,9 @@ public sealed class GameObject : Object
         s_scene.Add(this);
     }
 
+    /// <summary>The first active GameObject with that name, or null.</summary>
+    public static GameObject Find(string name) => s_scene.Find(g => g.name == name && g.activeInHierarchy);
+
     public Transform transform { get; }
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
