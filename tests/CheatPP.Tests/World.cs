@@ -27,6 +27,7 @@ namespace CheatPP.Tests
         {
             EngineLoop.Reset();
             Mafi.Log.Errors.Clear();
+            System.AppDomain.CurrentDomain.SetData("CyleRio_KeybindCapturingFrame", null);
             CheatPPManager.FakePowerMwStatic = 0;
             CheatPPManager.FakePowerConsumptionMwStatic = 0;
             CheatPPManager.FakeComputingConsumptionTflopsStatic = 0;
