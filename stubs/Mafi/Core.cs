@@ -58,9 +58,7 @@ namespace Mafi
             RawValue = raw;
         }
 
-        public static Fix32 FromRaw(int raw) => new Fix32(raw);
         public static Fix32 FromInt(int value) => new Fix32(value << 16);
-        public static Fix32 FromFloat(float value) => new Fix32((int)Math.Round(value * 65536.0));
         public int ToIntFloored() => RawValue >> 16;
         public float ToFloat() => RawValue / 65536f;
         public bool IsZero => RawValue == 0;
@@ -84,7 +82,6 @@ namespace Mafi
         }
 
         public static Electricity FromMw(int mw) => new Electricity(mw * 1000L);
-        public long Kw => Value;
         public bool IsPositive => Value > 0;
         public bool IsNegative => Value < 0;
         public static Electricity Min(Electricity a, Electricity b) => a.Value <= b.Value ? a : b;

@@ -156,8 +156,6 @@ namespace Mafi.Core.Population
         public int MaxQuantity { get; set; }
 
         public void GenerateUnity(int amount) => Quantity = Math.Min(MaxQuantity, Quantity + Math.Max(0, amount));
-
-        public void ConsumeUnity(int amount) => Quantity = Math.Max(0, Quantity - Math.Max(0, amount));
     }
 }
 

@@ -217,11 +217,6 @@ namespace Mafi.Core.Input
             IsProcessed = true;
             ResultSuccess = true;
         }
-
-        public void SetResultError()
-        {
-            IsProcessed = true;
-        }
     }
 
     /// <summary>Queues commands from the UI; the sim runs them on its next tick.</summary>

@@ -228,7 +228,6 @@ namespace Mafi.Core.Factory.Transports
         public ImmutableArray<Tile3i> Pillars { get; }
         public ImmutableArray<Tile3i> OccupiedTiles => Trajectory.Tiles;
         public ImmutableArray<TransportOccupiedVertex> OccupiedVertices => m_occupiedVerticesCache;
-        public LayoutTileConstraint OccupiedVerticesConstraint => m_occVertsCombinedConstraintCache;
 
         private static RectangleTerrainArea2i AreaOf(TransportTrajectory t)
         {

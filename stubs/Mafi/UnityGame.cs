@@ -80,8 +80,6 @@ namespace Mafi.Unity.InputControl
         /// <summary>The game's raise and lower keys.</summary>
         public void ChangeRelativeHeight(int delta) => m_relativeHeight = new ThicknessTilesF(m_relativeHeight.Value + Fix32.FromInt(delta));
 
-        public void ResetRelativeHeight() => m_relativeHeight = ThicknessTilesF.Zero;
-
         /// <summary>The surface tile under the mouse; a cursor lowered into the ground has none.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryComputeTerrainPosition(out Tile3i position)

@@ -167,7 +167,6 @@ public class Transform : Component
     public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
     public Transform Find(string name) => m_children.Find(c => c.name == name);
     public int childCount => m_children.Count;
-    public Transform GetChild(int index) => m_children[index];
 }
 
 public static class Time

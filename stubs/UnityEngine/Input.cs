@@ -24,7 +24,6 @@ public static class Input
     public static bool GetKey(KeyCode key) => s_held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
     public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-    public static bool GetMouseButton(int button) => GetKey(MouseKey(button));
     public static bool GetMouseButtonDown(int button) => GetKeyDown(MouseKey(button));
     public static bool GetMouseButtonUp(int button) => GetKeyUp(MouseKey(button));
     public static Vector3 mousePosition { get; private set; }

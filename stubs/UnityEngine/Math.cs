@@ -41,7 +41,6 @@ public struct Vector3
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
@@ -102,9 +101,7 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new Color(1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f);
-    public static Color green => new Color(0f, 1f, 0f);
     public static Color red => new Color(1f, 0f, 0f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static bool operator ==(Color p, Color q) => new Vector3(p.r - q.r, p.g - q.g, p.b - q.b) == Vector3.zero && Math.Abs(p.a - q.a) < 1e-5f;
     public static bool operator !=(Color p, Color q) => !(p == q);
 }
@@ -177,15 +174,12 @@ public static class Mathf
     public static int Min(int a, int b) => a < b ? a : b;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int i) => Math.Abs(i);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-44f);
 }

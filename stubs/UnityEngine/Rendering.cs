@@ -129,7 +129,6 @@ public class LineRenderer : Renderer
         }
     }
     public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < m_positions.Count) m_positions[index] = position; }
-    public Vector3 GetPosition(int index) => index >= 0 && index < m_positions.Count ? m_positions[index] : Vector3.zero;
     public float startWidth { get; set; } = 1f;
     public float endWidth { get; set; } = 1f;
     public Color startColor { get; set; } = Color.white;
@@ -176,10 +175,6 @@ public class Material : Object
     public int renderQueue { get; set; } = 2000;
     public Color color { get => m_colors.TryGetValue("_Color", out var c) ? c : Color.white; set => m_colors["_Color"] = value; }
     public void SetInt(string name, int value) => m_floats[name] = value;
-    public int GetInt(string name) => (int)GetFloat(name);
-    public void SetFloat(string name, float value) => m_floats[name] = value;
-    public float GetFloat(string name) => m_floats.TryGetValue(name, out var f) ? f : 0f;
-    public void SetColor(string name, Color value) => m_colors[name] = value;
 }
 
 public class Texture : Object

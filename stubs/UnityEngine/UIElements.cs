@@ -153,7 +153,6 @@ public class VisualElement : CallbackEventHandler
     public IStyle style { get; } = new InlineStyle();
     public PickingMode pickingMode { get; set; }
     public string tooltip { get; set; }
-    public object userData { get; set; }
     public VisualElement parent { get; private set; }
     public bool visible { get; set; } = true;
     public bool enabledSelf { get; private set; } = true;
@@ -182,7 +181,6 @@ public class VisualElement : CallbackEventHandler
     }
 
     public int childCount => m_children.Count;
-    public VisualElement ElementAt(int index) => m_children[index];
     public VisualElement this[int index] => m_children[index];
     public IEnumerable<VisualElement> Children() => m_children.ToArray();
 
