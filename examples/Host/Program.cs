@@ -68,7 +68,6 @@ Press(KeyCode.LeftAlt, KeyCode.U);
 Toast();
 
 CheatPPManager.SandboxFillProduct = game.Gravel;
-game.Mod.GetType();
 game.PointMouseAt(new Tile2i(38, 38));
 var ticker = GameObject.Find("CheatPP").GetComponent<CheatPPTicker>();
 ticker.Manager.ActivateSandboxFill(game.Gravel);
