@@ -193,16 +193,10 @@ namespace CheatPP
             m_deleteUnderground.SetValueWithoutNotify(CheatPPManager.DeleteUndergroundPipesStatic);
             m_depthLabels.SetValueWithoutNotify(CheatPPManager.ShowPipeDepthLabelsStatic);
 
+            // Choice 0 is "None", so an unpicked or unknown product (index -1) shows it.
             LooseProductProto picked = CheatPPManager.SandboxFillProduct;
-            int index = 0;
-            if (picked != null)
-            {
-                for (int i = 0; i < m_products.Count; i++)
-                {
-                    if (m_products[i].Id == picked.Id.Value) { index = i + 1; break; }
-                }
-            }
-            m_fillProduct.SetValueWithoutNotify(m_choices[index]);
+            int index = picked == null ? -1 : m_products.FindIndex(e => e.Id == picked.Id.Value);
+            m_fillProduct.SetValueWithoutNotify(m_choices[index + 1]);
         }
     }
 }

@@ -29,6 +29,8 @@ public static class UndergroundPipesPatch
 
     // Cached fields for TransportBuildController
     private static FieldInfo s_tbcCurrProtoField;
+    private static FieldInfo s_tbcTerrainCursorField;
+    private static FieldInfo s_cursorRelHeightField;
     // Cached fields for TransportPathFinder (for IsCollidingWithTerrain_Prefix)
     private static FieldInfo s_pfProtoField;
     // Cached fields for Transport (for ComputeOccVerts_Prefix)
@@ -326,15 +328,20 @@ public static class UndergroundPipesPatch
     // Check whether the current proto in TransportBuildController is a pipe
     private static bool IsCurrentTbcProtoPipe(object tbcInstance)
     {
+        return IsPipeProto(CurrentTbcProto(tbcInstance));
+    }
+
+    // The current proto in TransportBuildController (m_currTransportProto.ValueOrNull), or null
+    private static TransportProto CurrentTbcProto(object tbcInstance)
+    {
         try
         {
             var val = s_tbcCurrProtoField.GetValue(tbcInstance);
-            if (val == null) return false;
+            if (val == null) return null;
             var protoOrNull = val.GetType().GetProperty("ValueOrNull");
-            var inner = protoOrNull?.GetValue(val) as TransportProto;
-            return IsPipeProto(inner);
+            return protoOrNull?.GetValue(val) as TransportProto;
         }
-        catch { return false; }
+        catch { return null; }
     }
 
     // ---- Patch: pickAtCursorPosition (prefix) ----
@@ -342,16 +349,16 @@ public static class UndergroundPipesPatch
     // ground, the pick steps one tile at a time until the postfix restores ZStepLength.
     public static void PickAtCursor_Prefix(object __instance)
     {
-        if (!CheatPPManager.PipesUndergroundStatic || !IsCurrentTbcProtoPipe(__instance)) return;
+        if (!CheatPPManager.PipesUndergroundStatic) return;
+        var proto = CurrentTbcProto(__instance);
+        if (!IsPipeProto(proto)) return;
         s_pipeContextDepth++;
         RecordCursorRelHeight(__instance);
         if (s_currentPipeCursorRelHeight >= 0 || s_zStepOverrideActive) return;
         try
         {
             EnsureZStepFieldInitialized();
-            var val = s_tbcCurrProtoField.GetValue(__instance);
-            var proto = val?.GetType().GetProperty("ValueOrNull")?.GetValue(val) as TransportProto;
-            if (s_zStepLengthField == null || proto == null) return;
+            if (s_zStepLengthField == null) return;
             s_zStepOverrideOriginal = (RelTile1i)s_zStepLengthField.GetValue(proto);
             s_zStepOverrideProto = proto;
             s_zStepOverrideActive = true;
@@ -374,10 +381,12 @@ public static class UndergroundPipesPatch
     {
         try
         {
-            var cursor = AccessTools.Field(tbcInstance.GetType(), "m_terrainCursor")?.GetValue(tbcInstance);
-            var field = AccessTools.Field(typeof(Mafi.Unity.InputControl.TerrainCursor), "m_relativeHeight");
-            if (cursor == null || field == null) return;
-            s_currentPipeCursorRelHeight = ((ThicknessTilesF)field.GetValue(cursor)).Value.ToIntFloored();
+            // Looked up once: this runs on every pick while a pipe is being placed.
+            s_tbcTerrainCursorField ??= AccessTools.Field(tbcInstance.GetType(), "m_terrainCursor");
+            s_cursorRelHeightField ??= AccessTools.Field(typeof(Mafi.Unity.InputControl.TerrainCursor), "m_relativeHeight");
+            var cursor = s_tbcTerrainCursorField?.GetValue(tbcInstance);
+            if (cursor == null || s_cursorRelHeightField == null) return;
+            s_currentPipeCursorRelHeight = ((ThicknessTilesF)s_cursorRelHeightField.GetValue(cursor)).Value.ToIntFloored();
         }
         catch { }
     }

@@ -448,13 +448,14 @@ namespace Mafi.Core.Factory.Transports
                 if (!entire && subs.Count == 0) continue;
                 m_entities.Remove(transport);
                 if (entire) continue;
-                var keep = transport.Trajectory.Tiles.ToList();
+                var tiles = transport.Trajectory.Tiles;
+                var removed = new bool[tiles.Length];
                 foreach (var sub in subs)
-                    foreach (var t in sub.Tiles) keep[keep.IndexOf(t)] = new Tile3i(int.MinValue, 0, 0);
+                    foreach (var t in sub.Tiles) removed[transport.Trajectory.IndexOf(t)] = true;
                 var piece = new List<Tile3i>();
-                foreach (var t in keep.Append(new Tile3i(int.MinValue, 0, 0)))
+                for (int i = 0; i <= tiles.Length; i++)
                 {
-                    if (t.X != int.MinValue) { piece.Add(t); continue; }
+                    if (i < tiles.Length && !removed[i]) { piece.Add(tiles[i]); continue; }
                     if (piece.Count > 0)
                         m_entities.Add(new Transport(TransportTrajectory.FromTiles(transport.Prototype, piece), transport.Pillars, m_terrain));
                     piece.Clear();
