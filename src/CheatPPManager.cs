@@ -95,7 +95,6 @@ namespace CheatPP
         public void ActivateSandboxFill(LooseProductProto product)
         {
             if (product == null) return;
-            _fillTool.Product = product;
             _inputManager.ActivateNewController(_fillTool);
         }
 

@@ -17,6 +17,7 @@ namespace CheatPP
         private static PropertyInfo s_demandedThisTickProp;
         private static MethodInfo s_removeAsMuchAsMethod;
         private static MethodInfo s_quantityGetter;
+        private static bool s_wroteFreePower;
 
         public static void TryApply(HarmonyLib.Harmony harmony)
         {
@@ -67,13 +68,20 @@ namespace CheatPP
             {
                 int fakeMw  = CheatPPManager.FakePowerMwStatic;
                 int consMw  = CheatPPManager.FakePowerConsumptionMwStatic;
-                if (fakeMw <= 0 && consMw <= 0) return;
+                if (fakeMw <= 0 && consMw <= 0)
+                {
+                    // The free power written last stays in the game, so it is cleared once.
+                    if (s_wroteFreePower) s_freeElectricityField.SetValue(__instance, Mafi.Electricity.Zero);
+                    s_wroteFreePower = false;
+                    return;
+                }
 
                 // Only the part of the fake source that the fake consumer doesn't use becomes free
                 // power. With 100 MW fake and 30 MW consumed, 70 MW is free. The result never
                 // drops below zero.
                 int freeMw = Math.Max(0, fakeMw - consMw);
                 s_freeElectricityField.SetValue(__instance, Mafi.Electricity.FromMw(freeMw));
+                s_wroteFreePower = true;
             }
             catch (Exception) { }
         }

@@ -1,7 +1,6 @@
 using System;
 using Mafi;
 using Mafi.Core.Input;
-using Mafi.Core.Products;
 using Mafi.Core.Terrain;
 using Mafi.Core.Terrain.Designation;
 using Mafi.Unity.InputControl;
@@ -11,7 +10,7 @@ namespace CheatPP
 {
     /// <summary>
     /// The fill tool: a left drag over the ground picks a rectangle of tiles, and on release the
-    /// game is asked to fulfil the designations in it at once with the picked product.
+    /// game is asked to fulfil the designations in it at once with the product picked in the window.
     /// </summary>
     internal sealed class SandboxFillTool : IUnityInputController
     {
@@ -22,8 +21,6 @@ namespace CheatPP
         {
             _cursor = cursor;
         }
-
-        public LooseProductProto Product { get; set; }
 
         public void Activate()
         {
@@ -52,7 +49,7 @@ namespace CheatPP
             _dragStart = null;
             var area = new RectangleTerrainArea2i(new Tile2i(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y)),
                 new RelTile2i(Math.Abs(a.X - b.X) + 1, Math.Abs(a.Y - b.Y) + 1));
-            inputScheduler.ScheduleInputCmd(new QuickFulfillDesignationsCmd(area, Product));
+            inputScheduler.ScheduleInputCmd(new QuickFulfillDesignationsCmd(area, CheatPPManager.SandboxFillProduct));
             return true;
         }
     }

@@ -435,6 +435,7 @@ public static class UndergroundPipesPatch
             {
                 var curr = pivots[i - 1];
                 var next = pivots[i];
+                if (curr.X == next.X && curr.Y == next.Y) { allPathTiles.Add(next); continue; }
                 if (curr.X == next.X)
                 {
                     int dy = next.Y - curr.Y;

@@ -46,7 +46,7 @@ namespace CheatPP.Tests
             finally { KeybindFrameworkApi.Rebind("cheat-plus-plus", "Cheat_FillTool", "", false, -10); }
         }
 
-        // Dumping only, centred in the area, water included, upward, material and disruption; no material falls through.
+        // Dumping only, centred in the area, water included, upward, material and disruption; no material falls through; a pick while open is used.
         [Fact]
         public void FillRaisesOnlyDumpingCentredInTheAreaAndCoalFallsToTheGame()
         {
@@ -77,6 +77,11 @@ namespace CheatPP.Tests
             Drag(w, 40, 44);
             Assert.Equal(new HeightTilesF(-3), H(w, 40, 40));
             Assert.Equal(new HeightTilesF(12), H(w, 41, 41));
+
+            w.Control<DropdownField>("FillProduct").value = "Gravel";
+            Drag(w, 40, 44);
+            Assert.Equal(new HeightTilesF(12), H(w, 40, 40));
+            Assert.Equal(w.Game.GravelMaterial.SlimId, w.Game.Terrain.GetMaterial(new Tile2i(40, 40)));
         }
     }
 }

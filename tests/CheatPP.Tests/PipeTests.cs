@@ -119,8 +119,9 @@ namespace CheatPP.Tests
             w.Press(LeftAlt, U);
             Build(g, g.Pipe, (10, 10, 8), (14, 10, 8), (18, 10, 10), (30, 10, 10));
             Build(g, g.Pipe, (10, 20, 8), (30, 20, 8));
+            Build(g, g.Pipe, (20, 5, 10), (20, 5, 7));
             g.Transports.BulldozeArea(area);
-            Assert.Equal(new[] { (10, 17), (10, 30), (26, 30) }, Pieces(g));
+            Assert.Equal(new[] { (10, 17), (10, 30), (20, 20), (26, 30) }, Pieces(g));
             w.Press(LeftAlt, B);
             Toast("Bulldoze underground pipes: ON");
             g.Transports.BulldozeArea(area);

@@ -13,13 +13,17 @@ namespace CheatPP.Tests
         static RectangleTerrainArea2i At(int x) => new RectangleTerrainArea2i(new Tile2i(x, 5), new RelTile2i(4, 4));
 
         [Fact]
-        public void FakeSourceGivesFreePowerLessTheFakeConsumer()
+        public void FakeSourceGivesFreePowerLessTheFakeConsumerUntilSwitchedOff()
         {
-            var world = new World();
+            var world = new World(g => g.Electricity.AddGenerator(Mw(10)));
             world.Control<IntegerField>("FakePowerMw").value = 100;
             world.Control<IntegerField>("FakePowerConsumptionMw").value = 30;
             world.Game.SimTick();
-            Assert.Equal(Mw(70), world.Game.Electricity.GeneratedThisTick);
+            Assert.Equal(Mw(80), world.Game.Electricity.GeneratedThisTick);
+            world.Control<IntegerField>("FakePowerMw").value = 0;
+            world.Control<IntegerField>("FakePowerConsumptionMw").value = 0;
+            world.Game.SimTick();
+            Assert.Equal(Mw(10), world.Game.Electricity.GeneratedThisTick);
         }
 
         [Fact]

@@ -34,6 +34,17 @@ namespace CheatPP.Tests
 
         private static SpriteRenderer Icon(Storage st) => Label(st).Find("CPP_KFKEIcon").GetComponent<SpriteRenderer>();
 
+        private static void NameTexture(string resourceName, Texture2D __result) => __result.name = resourceName;
+
+        /// <summary>Names each icon texture after the resource it is loaded from, and has the labels load them anew.</summary>
+        private static void NameIconTextures()
+        {
+            var labels = typeof(CheatKFKELabels);
+            foreach (var f in new[] { "s_kfTex", "s_keTex", "s_kfSprite", "s_keSprite" }) HarmonyLib.AccessTools.Field(labels, f).SetValue(null, null);
+            new HarmonyLib.Harmony("CheatPP.Tests").Patch(HarmonyLib.AccessTools.Method(labels, "LoadEmbeddedPng"),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(WandLabelsUnityTests), nameof(NameTexture)));
+        }
+
         [Fact] // God mode, the modifier and a left or right click make a storage keep full or empty; again returns Default.
         public void WandKeepsStorageFullOrEmpty()
         {
@@ -65,9 +76,9 @@ namespace CheatPP.Tests
             var w = Make();
             s = w.Game.AddStorage(new Tile2i(20, 20), 4, 100, 40);
             w.Game.PointMouseAt(new Tile2i(21, 21));
+            NameIconTextures();
             Wand(w, 0);
-            var kf = Icon(s).sprite;
-            Assert.Equal(64, kf.texture.width);
+            Assert.Equal(("CheatPP.Assets.KF.png", 64), (Icon(s).sprite.texture.name, Icon(s).sprite.texture.width));
             Assert.Equal(14f, Label(s).localPosition.y);
             TweaksPP.TweaksPPManager.KfKeLabelScale = 2f;
             w.Frames();
@@ -75,7 +86,7 @@ namespace CheatPP.Tests
             Assert.True(w.Game.MainCamera.transform.rotation == Label(s).rotation);
             Assert.Equal(new Vector3(5f, 5f, 1f), Icon(s).transform.localScale);
             Wand(w, 1);
-            Assert.NotEqual(kf, Icon(s).sprite);
+            Assert.Equal("CheatPP.Assets.KE.png", Icon(s).sprite.texture.name);
             Wand(w, 1);
             Assert.Null(Label(s));
         }

@@ -28,7 +28,7 @@ namespace CheatPP.Tests
             if (Directory.Exists(m_dir)) Directory.Delete(m_dir, true);
         }
 
-        string SizeFile => Path.Combine(m_dir, "Captain of Industry", "Bradelin++ Saved settings", "Overlord", "window_size.txt");
+        string SizeFile => Directory.GetFiles(m_dir, "window_size.txt", SearchOption.AllDirectories).Single();
 
         static VisualElement Grip(World w) => w.Manager.Overlord.Frame.AllChildren.Last().RootElement;
 
