@@ -30,6 +30,7 @@ public class PointerMoveEvent : PointerEventBase { }
 public class PointerUpEvent : PointerEventBase { }
 public class PointerEnterEvent : PointerEventBase { }
 public class PointerLeaveEvent : PointerEventBase { }
+public class PointerCaptureOutEvent : EventBase { public int pointerId { get; set; } }
 public class ClickEvent : EventBase { }
 
 public class ChangeEvent<T> : EventBase
@@ -73,7 +74,14 @@ public static class PointerCaptureHelper
 {
     internal static readonly Dictionary<int, IEventHandler> s_captures = new Dictionary<int, IEventHandler>();
 
-    public static void CapturePointer(this IEventHandler handler, int pointerId) { if (handler != null) s_captures[pointerId] = handler; }
+    public static void CapturePointer(this IEventHandler handler, int pointerId)
+    {
+        if (handler == null) return;
+        s_captures.TryGetValue(pointerId, out var previous);
+        s_captures[pointerId] = handler;
+        // The element that held the capture is told it lost it.
+        if (previous != null && previous != handler) previous.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId });
+    }
     public static bool HasPointerCapture(this IEventHandler handler, int pointerId) => handler != null && s_captures.TryGetValue(pointerId, out var h) && h == handler;
     public static void ReleasePointer(this IEventHandler handler, int pointerId) { if (HasPointerCapture(handler, pointerId)) s_captures.Remove(pointerId); }
     public static IEventHandler GetCapturingElement(int pointerId) => s_captures.TryGetValue(pointerId, out var h) ? h : null;

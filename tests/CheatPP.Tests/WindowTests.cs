@@ -92,7 +92,7 @@ namespace CheatPP.Tests
             Assert.Equal("No product selected!", w.Control<Label>("Status").text);
         }
 
-        [Fact] // J17: a drag grows the window, tells the handlers, pauses edge-pan and is saved for a fresh process.
+        [Fact] // J17: a drag grows the window, tells the handlers, pauses edge-pan (until released or capture is lost) and is saved for a fresh process.
         public void DraggingTheGripResizesTheWindow()
         {
             var w = new World();
@@ -114,6 +114,15 @@ namespace CheatPP.Tests
             Assert.Equal(new[] { "width=200", "height=150" }, File.ReadAllLines(SizeFile));
             AppDomain.CurrentDomain.SetData(SizeKey, null);
             Assert.Equal((200, 150), (OverlordResize.ExtraWidth, OverlordResize.ExtraHeight));
+
+            // A capture lost before the release ends the drag, so edge-pan runs again.
+            Send(w, new PointerDownEvent(), 300, 250);
+            var other = new VisualElement();
+            other.CapturePointer(1);
+            other.ReleasePointer(1);
+            pans = w.Game.CameraModel.PanUpdates;
+            w.Frames();
+            Assert.Equal((false, pans + 1), (OverlordResize.IsDragging, w.Game.CameraModel.PanUpdates));
             OverlordResize.RegisterResizeHandler("other", () => { });
         }
 

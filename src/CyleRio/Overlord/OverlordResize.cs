@@ -134,6 +134,7 @@ namespace CyleRio.Overlord
                 box.RegisterCallback<PointerDownEvent>(OnPointerDown);
                 box.RegisterCallback<PointerMoveEvent>(OnPointerMove);
                 box.RegisterCallback<PointerUpEvent>(OnPointerUp);
+                box.RegisterCallback<PointerCaptureOutEvent>(OnPointerCaptureOut);
                 box.RegisterCallback<PointerEnterEvent>(evt => SetDotAlpha(DotAlphaHover));
                 box.RegisterCallback<PointerLeaveEvent>(evt => SetDotAlpha(DotAlphaIdle));
 
@@ -290,6 +291,18 @@ namespace CyleRio.Overlord
             if (s_window != null) s_window.ApplySize();
             NotifyHandlers();
             evt.StopPropagation();
+        }
+
+        // A capture lost before the button is released (the window closed, focus moved) ends the
+        // drag as a release would, so edge-pan is not left paused.
+        private static void OnPointerCaptureOut(PointerCaptureOutEvent evt)
+        {
+            if (s_pointerId < 0 || evt.pointerId != s_pointerId) return;
+            s_pointerId = -1;
+            SetDragActive(false);
+            Save();
+            if (s_window != null) s_window.ApplySize();
+            NotifyHandlers();
         }
 
         private static void Apply(int extraWidth, int extraHeight)
