@@ -112,7 +112,7 @@ namespace CheatPP
                 // storage. With 30 MW consumed and 10 MW fake, 20 MW is drained.
                 var deficitMw  = Math.Max(0, consMw - fakeMw);
 
-                var toDrain    = Mafi.Electricity.Zero;
+                var drained    = Mafi.Electricity.Zero;
                 if (deficitMw > 0)
                 {
                     var remaining = Mafi.Electricity.FromMw(deficitMw);
@@ -125,16 +125,15 @@ namespace CheatPP
                         {
                             if (!remaining.IsPositive) break;
                             if (buf == null) continue;
-                            var qVal = s_quantityGetter.Invoke(buf, null);
-                            if (!(qVal is Mafi.Electricity available)) continue;
+                            if (!(s_quantityGetter.Invoke(buf, null) is Mafi.Electricity available)) continue;
                             if (!available.IsPositive) continue;
 
                             // The deficit is only reduced by what was actually removed, which may
                             // be less than asked for.
-                            var removedVal = s_removeAsMuchAsMethod.Invoke(buf, new object[] { remaining });
-                            if (removedVal is Mafi.Electricity removed && removed.IsPositive)
+                            if (s_removeAsMuchAsMethod.Invoke(buf, new object[] { remaining }) is Mafi.Electricity removed
+                                && removed.IsPositive)
                             {
-                                toDrain  = toDrain + removed;
+                                drained  = drained + removed;
                                 remaining = remaining - removed;
                             }
                         }
@@ -142,7 +141,7 @@ namespace CheatPP
                 }
 
                 // Total electricity supplied this tick = MW from fake source + drained.
-                var totalSupply = Mafi.Electricity.FromMw(Math.Min(consMw, fakeMw)) + toDrain;
+                var totalSupply = Mafi.Electricity.FromMw(Math.Min(consMw, fakeMw)) + drained;
                 if (!totalSupply.IsPositive) return;
 
                 // Update ConsumedThisTick.
