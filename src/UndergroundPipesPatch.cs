@@ -136,7 +136,7 @@ public static class UndergroundPipesPatch
 
             var pickMethod = tbcType.GetMethod("pickAtCursorPosition",
                 BindingFlags.NonPublic | BindingFlags.Instance);
-            var dragMethod = tbcType.GetMethod("transportDown",
+            var transportDownMethod = tbcType.GetMethod("transportDown",
                 BindingFlags.NonPublic | BindingFlags.Instance);
 
             // TransportPathFinder — isCollidingWithTerrain
@@ -176,13 +176,11 @@ public static class UndergroundPipesPatch
                 BindingFlags.Public | BindingFlags.Instance);
 
             // TerrainCursor — TryComputeTerrainPosition
-            var tcType = typeof(Mafi.Unity.InputControl.TerrainCursor);
-            var tryComputeMethod = tcType.GetMethod("TryComputeTerrainPosition",
+            var tryComputeMethod = typeof(Mafi.Unity.InputControl.TerrainCursor).GetMethod("TryComputeTerrainPosition",
                 BindingFlags.Public | BindingFlags.Instance);
 
             // RelTile2i — IsParallelTo
-            var reltile2iType = typeof(RelTile2i);
-            var isParallelMethod = reltile2iType.GetMethod("IsParallelTo",
+            var isParallelMethod = typeof(RelTile2i).GetMethod("IsParallelTo",
                 BindingFlags.Public | BindingFlags.Instance);
 
             // TransportsManager — checkTransportSupportedAt
@@ -195,9 +193,9 @@ public static class UndergroundPipesPatch
                     postfix: new HarmonyMethod(typeof(UndergroundPipesPatch), "PickAtCursor_Postfix"));
             }
 
-            if (dragMethod != null)
+            if (transportDownMethod != null)
             {
-                harmony.Patch(dragMethod,
+                harmony.Patch(transportDownMethod,
                     prefix: new HarmonyMethod(typeof(UndergroundPipesPatch), "TransportDown_Prefix"));
             }
 
@@ -509,9 +507,7 @@ public static class UndergroundPipesPatch
 
             foreach (var seg in segments)
             {
-                var s = seg.start;
-                var e = seg.end;
-                if (__instance.CanCutOut(s, e, false, true, out var res, out _, ignoreTerrainCollision: true))
+                if (__instance.CanCutOut(seg.start, seg.end, false, true, out var res, out _, ignoreTerrainCollision: true))
                 {
                     if (res.CutOutSubTransport != null)
                         subTrajectories.Add(res.CutOutSubTransport.Value);
@@ -574,8 +570,7 @@ public static class UndergroundPipesPatch
         if (!CheatPPManager.PipesUndergroundStatic) return true;
         try
         {
-            var trajProto = trajectory.TransportProto;
-            if (!IsPipeProto(trajProto)) return true;
+            if (!IsPipeProto(trajectory.TransportProto)) return true;
             // Pipe proto + toggle ON → terrain collision check passes
             __result = true;
             return false;
@@ -688,7 +683,6 @@ public static class UndergroundPipesPatch
         if (s_inCheatPipePillarLookupDepth <= 0) return true;
         try
         {
-            var pillarBase = TransportHelper.GetPillarBaseHeight(tile);
             var lowestNonColliding = TransportHelper.GetLowestNonCollidingHeight(tile);
             if (height <= lowestNonColliding)
             {
