@@ -23,14 +23,14 @@ namespace CheatPP
             try
             {
                 var managerType = typeof(Mafi.Core.Terrain.Designation.TerrainDesignationsManager);
-                var invokeMethod = typeof(Mafi.IAction<Mafi.Core.Terrain.Designation.QuickFulfillDesignationsCmd>);
+                var actionInterface = typeof(Mafi.IAction<Mafi.Core.Terrain.Designation.QuickFulfillDesignationsCmd>);
                 
                 System.Reflection.MethodInfo targetMethod = null;
                 try 
                 {
                     // The Invoke method is an interface implementation, so it is found through the
                     // interface map rather than by name.
-                    var map = managerType.GetInterfaceMap(invokeMethod);
+                    var map = managerType.GetInterfaceMap(actionInterface);
                     for (int i = 0; i < map.InterfaceMethods.Length; i++)
                     {
                         if (map.InterfaceMethods[i].Name == "Invoke")
@@ -62,8 +62,7 @@ namespace CheatPP
                 if (!(cmd.Product.ValueOrNull is Mafi.Core.Products.LooseProductProto proto) || proto.TerrainMaterial.ValueOrNull == null)
                     return true;
                 
-                Mafi.Core.Products.TerrainMaterialSlimId id = proto.TerrainMaterial.ValueOrNull.SlimId;
-                var slimIdOption = new Mafi.Core.Products.TerrainMaterialSlimIdOption(id);
+                var slimIdOption = new Mafi.Core.Products.TerrainMaterialSlimIdOption(proto.TerrainMaterial.ValueOrNull.SlimId);
                 
                 var dict = s_notFulfilledAreasField.GetValue(__instance) as System.Collections.IDictionary;
                 if (dict == null) return true;
