@@ -130,7 +130,7 @@ namespace CheatPP
         }
 
         // Shift, Ctrl, Alt, Command, Windows and AltGr keys that may appear in a combo before the trigger key.
-        private static bool IsMod(KeyCode k)
+        private static bool IsModifier(KeyCode k)
         {
             return k == KeyCode.LeftShift || k == KeyCode.RightShift
                 || k == KeyCode.LeftControl || k == KeyCode.RightControl
@@ -241,7 +241,7 @@ namespace CheatPP
                 if (string.IsNullOrEmpty(p) || p == "None") continue;
                 KeyCode k;
                 if (!Enum.TryParse(p, out k)) continue;
-                if (IsMod(k)) mods.Add(k); else trigger = k;
+                if (IsModifier(k)) mods.Add(k); else trigger = k;
             }
             if (trigger == KeyCode.None) return false;
             if (!ModifiersExact(mods)) return false;
@@ -305,10 +305,10 @@ namespace CheatPP
 
             if (!s_initialized) Refresh();
             if (ComboHeld(ComboFor(id, defaultCombo))) return true;
-            string sec2 = SecondaryFor(id);
+            string secondary = SecondaryFor(id);
             // The secondary is checked against "None" here, because ComboHeld would otherwise
             // treat "None" as held and always return true.
-            return sec2.Trim() != "None" && ComboHeld(sec2);
+            return secondary.Trim() != "None" && ComboHeld(secondary);
         }
 
         /// <summary>The action's currently resolved key combo as KeyCodes, for UI tooltips.</summary>
@@ -327,7 +327,7 @@ namespace CheatPP
                 if (string.IsNullOrEmpty(p) || p == "None") continue;
                 KeyCode k;
                 if (!Enum.TryParse(p, out k)) continue;
-                if (IsMod(k)) list.Add(k); else trigger = k;
+                if (IsModifier(k)) list.Add(k); else trigger = k;
             }
             if (trigger != KeyCode.None) list.Add(trigger);
             return list.ToArray();
