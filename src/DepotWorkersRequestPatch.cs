@@ -46,13 +46,13 @@ namespace CheatPP
                 // Disabled entities never ask for workers, so paused depots don't pull people
                 // away.
                 if (!(__instance is Entity entity) || entity.IsNotEnabled) return;
-                if (!(__instance is IEntityWithWorkers worker) || worker.HasWorkersCached)
+                if (!(__instance is IEntityWithWorkers depot) || depot.HasWorkersCached)
                 {
                     return;
                 }
                 // Called before the original SimUpdate, so the depot can already hold workers
                 // during the same update.
-                entity.Context.WorkersManager.CanWork(worker, true);
+                entity.Context.WorkersManager.CanWork(depot, true);
             }
             catch (Exception) { }
         }
